@@ -49,7 +49,7 @@ namespace ScavlandTestTools
                 harmony.PatchAll(typeof(Plugin).Assembly);
                 Logger.LogInfo("Test Tools 0.1.1 ready. God=" + God + "; run boost=" + Speed + "; multiplier=" + Multiplier + "; unlimited stamina=" + UnlimitedStamina + ". Actual FixedUpdate movement hook; live Control Panel.");
             }
-            catch (Exception e) { God = Speed = UnlimitedStamina = false; if (harmony != null) harmony.UnpatchSelf(); Logger.LogError("Test Tools disabled: " + e); }
+            catch (Exception e) { God = Speed = UnlimitedStamina = false; if (harmony != null) harmony.UnpatchAll(Id); Logger.LogError("Test Tools disabled: " + e); }
         }
         void ReadSettings()
         {
@@ -87,7 +87,7 @@ namespace ScavlandTestTools
         {
             // Flags go off before unpatching, so hooks still running fall back to native behavior.
             UnlimitedStamina = Speed = God = false;
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(Id);
             if (Live == this) Live = null;
         }
         internal static bool FreeStamina(Stamina stamina)
